@@ -449,7 +449,8 @@ public partial class MainWindow : Window
         {
             _dragRailWindow = new DragRailWindow(_attachmentService)
             {
-                Topmost = TopmostCheckBox.IsChecked == true
+                Topmost = TopmostCheckBox.IsChecked == true,
+                WebSocketPort = _settings.WebSocketPort
             };
             _dragRailWindow.DetachRequested += DragRailWindow_DetachRequested;
             _dragRailWindow.OperationCompleted += DragRailWindow_OperationCompleted;

@@ -52,3 +52,13 @@ public sealed record ExplorerIdentityResult(
     string? SignerSubject = null,
     string? ProductName = null,
     string? InternalName = null);
+
+/// <summary>
+/// Where a discovery candidate was found.
+/// </summary>
+public enum ExplorerDiscoverySource
+{
+    RunningProcess,
+    RememberedInstallation,
+    StandardInstallation
+}
