@@ -64,6 +64,28 @@ public sealed class ExplorerDiscoveryTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Discover_ListsTheStandardInstallationOnceWhenItIsAlsoRemembered()
+    {
+        // On Linux the application data folder follows XDG_CONFIG_HOME.
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _directory);
+        try
+        {
+            var standardPath = AppSettings.DefaultExplorerPath;
+            Directory.CreateDirectory(Path.GetDirectoryName(standardPath)!);
+            File.Copy(CreateAssembly("TeldaDor", "7.1.0"), standardPath);
+
+            var installed = Assert.Single(new ExplorerDiscoveryService(_validator).Discover(standardPath).InstalledCandidates);
+
+            Assert.Equal(ExplorerDiscoverySource.StandardInstallation, installed.Source);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
+        }
+    }
+
     /// <summary>
     /// On Linux FileVersionInfo reads a managed assembly's attributes, so this stands in for an
     /// executable's version information.
