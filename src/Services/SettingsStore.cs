@@ -48,12 +48,18 @@ public sealed class SettingsStore
         }
     }
 
+    /// <summary>
+    /// Writes the settings file, creating its folder.
+    /// </summary>
     public async Task SaveAsync(AppSettings settings, CancellationToken cancellationToken)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
         await File.WriteAllTextAsync(_filePath, JsonSerializer.Serialize(settings, SerializerOptions), cancellationToken);
     }
 
+    /// <summary>
+    /// The synchronous form of SaveAsync, for callers that are not async.
+    /// </summary>
     public void Save(AppSettings settings)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(_filePath)!);
