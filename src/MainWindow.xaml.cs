@@ -101,8 +101,15 @@ public partial class MainWindow : Window
         _settings.Placement.Topmost = TopmostCheckBox.IsChecked == true;
         // Makes GetInitialBounds return these bounds on every later attach.
         _settings.Placement.HasSavedPlacement = true;
-        await SaveSettingsAsync();
-        OperationTextBlock.Text = $"当前位置已保存：{bounds.Value}";
+        try
+        {
+            await SaveSettingsAsync();
+            OperationTextBlock.Text = $"当前位置已保存：{bounds.Value}";
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            OperationTextBlock.Text = "当前位置保存失败：" + ex.Message;
+        }
     }
 
     private void RestoreDefaultButton_Click(object sender, RoutedEventArgs e)
@@ -300,8 +307,17 @@ public partial class MainWindow : Window
                     : "已自动附着 TeldaDor，并保留当前窗口分辨率。";
 
                 _settings.ExplorerExecutablePath = _detectedExplorerPath;
-                // Saves synchronously because this method is not async.
-                _settingsStore.Save(_settings);
+                // Saves synchronously because this method is not async. A failed save keeps the
+                // attachment and is only reported.
+                try
+                {
+                    _settingsStore.Save(_settings);
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    OperationTextBlock.Text = "已自动附着 TeldaDor，但路径保存失败：" + ex.Message;
+                }
+
                 return;
             }
 

@@ -48,6 +48,15 @@ public sealed class WindowAttachmentService
             return true;
         }
 
+        // A session whose window has closed is dropped as GetStatus does, so it cannot refuse
+        // the new attachment.
+        if (Session != null)
+        {
+            Session = null;
+            _attachedProcess?.Dispose();
+            _attachedProcess = null;
+        }
+
         EnsureIdentity(executablePath);
         var candidate = FindMatchingProcessWithAttachableWindow(executablePath, excludedProcessId);
         if (candidate == null)
@@ -642,7 +651,8 @@ public sealed class WindowAttachmentService
         // Processes are ordered by Id so the choice is repeatable. The first matching process that
         // has an attachable window wins. Every process that is skipped is disposed, and the
         // returned one passes to the caller.
-        foreach (var process in Process.GetProcessesByName("TeldaDor").OrderBy(process => process.Id))
+        var processes = Process.GetProcessesByName("TeldaDor").OrderBy(process => process.Id).ToList();
+        foreach (var process in processes)
         {
             if (process.Id == excludedProcessId || !_identityValidator.ProcessMatchesPath(process, executablePath))
             {
@@ -653,6 +663,8 @@ public sealed class WindowAttachmentService
             var windowHandle = FindLargestTopLevelWindow(process.Id);
             if (windowHandle != IntPtr.Zero)
             {
+                // The processes not yet looked at are disposed as well.
+                processes.SkipWhile(item => item != process).Skip(1).ToList().ForEach(item => item.Dispose());
                 return (process, windowHandle);
             }
 
