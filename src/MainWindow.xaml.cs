@@ -53,13 +53,12 @@ public partial class MainWindow : Window
 
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
-        var loadedSettings = await _settingsStore.LoadAsync();
-        _settings = loadedSettings;
+        _settings = await _settingsStore.LoadAsync();
         // A port outside 1–65535, including 0 from a missing value, is replaced with the default
         // before anything reads it.
         if (_settings.WebSocketPort is < 1 or > 65535)
         {
-            _settings.WebSocketPort = 4321;
+            _settings.WebSocketPort = AppSettings.DefaultWebSocketPort;
         }
 
         TopmostCheckBox.IsChecked = _settings.Placement.Topmost;
