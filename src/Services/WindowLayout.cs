@@ -12,21 +12,21 @@ public static class WindowLayout
 
     /// <summary>
     /// Keeps a requested outer window rectangle inside the supplied monitor work area.
-    /// The Explorer minimum size deliberately wins if the monitor is smaller than that minimum.
+    /// The work area deliberately wins over the Explorer minimum size if the monitor is smaller.
     /// </summary>
     public static WindowBounds ClampToWorkArea(WindowBounds requested, WindowBounds workArea)
     {
         // Each work-area side is floored at 1, so Math.Clamp never gets a maximum below its
         // minimum, even for an empty or negative work area.
-        int targetMinimumWidth = Math.Max(1, workArea.Width);
-        int targetMinimumHeight = Math.Max(1, workArea.Height);
+        int maximumWidth = Math.Max(1, workArea.Width);
+        int maximumHeight = Math.Max(1, workArea.Height);
         // The minimum size shrinks to the work area when the monitor is smaller. For a
         // 500-pixel-wide work area the minimum and the maximum are both 500.
-        int minimumWidth = Math.Min(MinimumWidth, targetMinimumWidth);
-        int minimumHeight = Math.Min(MinimumHeight, targetMinimumHeight);
+        int minimumWidth = Math.Min(MinimumWidth, maximumWidth);
+        int minimumHeight = Math.Min(MinimumHeight, maximumHeight);
 
-        int width = Math.Clamp(requested.Width, minimumWidth, targetMinimumWidth);
-        int height = Math.Clamp(requested.Height, minimumHeight, targetMinimumHeight);
+        int width = Math.Clamp(requested.Width, minimumWidth, maximumWidth);
+        int height = Math.Clamp(requested.Height, minimumHeight, maximumHeight);
         // Width and height are settled first, so the position range leaves room for the whole
         // window.
         int left = Math.Clamp(requested.Left, workArea.Left, workArea.Right - width);
